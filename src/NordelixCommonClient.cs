@@ -20,6 +20,7 @@ namespace ValriTor
     /// constructor.
     /// </summary>
     private readonly Version _Version = Assembly.GetAssembly(typeof(Item)).GetName().Version;
+    protected Version Version { get { return _Version; } }
 
     protected NordelixCommonClient(NordelixSession Session)
     {

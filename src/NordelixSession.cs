@@ -318,6 +318,14 @@ namespace ValriTor
         }
 
         /// <summary>
+        /// Login with the default OAuth client and session reuse allowed.
+        /// </summary>
+        public Item Login(string User, string Password, string AdditionalLoginArgumentsXml, string ConnectionString, string CustomLoginTokenUrl)
+        {
+            return Login(User, Password, AdditionalLoginArgumentsXml, ConnectionString, CustomLoginTokenUrl, null, null, true);
+        }
+
+        /// <summary>
         /// 
         /// </summary>
         /// <param name="User"></param>
@@ -768,7 +776,7 @@ namespace ValriTor
                     // soap stays empty and the exception is still thrown.
                     XmlUtil util = new XmlUtil();
 
-                    string filestring = util.GetFirstXmlNodeValue(Item.dom.DocumentElement, new List<string>() { "SOAP-ENV:Body", "SOAP-ENV:Fault", "faultstring" }, "");
+                    string filestring = util.GetFirstXmlNodeValue(Item.dom.DocumentElement, new List<string>() { "SOAP-ENV:Body", "SOAP-ENV:Fault", "faultstring" });
 
                     string BE1 = "<faultstring><!\\[CDATA\\[";
                     string BE2 = "\\]\\]<!\\[CDATA\\[<</faultstring>";

@@ -14,6 +14,7 @@ namespace ValriTor.IPC
     internal class IpcClient : IpcComponent, IDisposable
     {
         private const string NAMED_PIPE_NAME_PREFIX = "NORDELIX_";
+        public const int DebugLevelError = 1, DebugLevelWarning = 2, DebugLevelInformation = 3;
         private NamedPipeClientStream _IpcClientStream;
         protected TempFileWriter _LogInformationWriter = null;
 
@@ -29,10 +30,10 @@ namespace ValriTor.IPC
             }
         }
         
-        public bool ConnectServer(string pipeName, int ConnectTimeout)
+        public bool ConnectServer(string pipeName, int timeout)
         {
             Log("Starting IPC client.",3);
-            _IpcClientStream = GetConnectedClientStream(pipeName, ConnectTimeout);
+            _IpcClientStream = GetConnectedClientStream(pipeName, timeout);
 
             return (_IpcClientStream != null);
         }

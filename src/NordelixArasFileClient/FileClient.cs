@@ -523,9 +523,9 @@ namespace ValriTor.NordelixArasFileClient
                 }
             }
 
-            // This is reached only when the try block finishes. Codes set there, such as 2 for a
-            // failed login, are not returned from this point, so this path always gives 0.
-            return 0;
+            // This is reached only when the try block finishes, with 0 or the code it set, such as
+            // 2 for a failed login.
+            return returnCode;
         }
         
         /// <summary>
@@ -1689,7 +1689,7 @@ namespace ValriTor.NordelixArasFileClient
                     && !tmpInputFileInfo.IsCreateNewVersion
                     && tmpInputFileInfo.FileId.Length > 1)
                 {
-                    FilesToDelete.Add(fileInfoObj.Name, NativeCatFileInfo.FileId);
+                    FilesToDelete.Add(fileInfoObj.Name, tmpInputFileInfo.FileId);
                 }
 
                 if (tmpInputFileInfo.FileItemProperty == "native_file")

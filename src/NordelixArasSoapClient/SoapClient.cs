@@ -15,7 +15,7 @@ namespace ValriTor.NordelixArasSoapClient
         /// parameters are parsed from ParamsStr.
         /// </summary>
         [Serializable]
-        public class SoapClientCallState : NordelixArasCommon.NordelixArasMethodCallState
+        public class SoapClientCallState : NordelixArasMethodCallState
         {
             public SoapClientCallState()
             {
@@ -122,7 +122,7 @@ namespace ValriTor.NordelixArasSoapClient
         /// Four exception types are shown in a message box and mapped to exit codes. Any other
         /// exception, including a failed cast of Options, propagates unchanged.
         /// </summary>
-        public static void Execute(NordelixSessionForCommonClientNet.NordelixSession Session, NordelixArasCommon.NordelixMethodCallState Options)
+        public static void Execute(NordelixSession Session, NordelixMethodCallState Options)
         {
             try
             {
@@ -161,7 +161,7 @@ namespace ValriTor.NordelixArasSoapClient
 
         private readonly SoapClientCallState _Options;
 
-        private SoapClient(NordelixSessionForCommonClientNet.NordelixSession Session, SoapClientCallState Options) : base(Session)
+        private SoapClient(NordelixSession Session, SoapClientCallState Options) : base(Session)
         {
             _Options = Options;
         }
@@ -256,7 +256,7 @@ namespace ValriTor.NordelixArasSoapClient
         {
             private readonly SoapClientCallState _Options;
             private readonly string _Name;
-            private NordelixSessionForCommonClientNet.NordelixSession _NordelixSessionObj;
+            private NordelixSession _NordelixSessionObj;
             private readonly int _Index;
             private int _ReturnValue = (int)CommonClientExitCode.Success;
             /// <summary>
@@ -264,7 +264,7 @@ namespace ValriTor.NordelixArasSoapClient
             /// as "NordelixSoapClient_2.log" only if Debug is exactly "true", since the comparison is
             /// case-sensitive.
             /// </summary>
-            public PdmCall(SoapClientCallState Options, string Name, NordelixSessionForCommonClientNet.NordelixSession NordelixSessionObj, int Index)
+            public PdmCall(SoapClientCallState Options, string Name, NordelixSession NordelixSessionObj, int Index)
             {
                 _Options = Options;
                 if (_Options == null)
@@ -284,7 +284,7 @@ namespace ValriTor.NordelixArasSoapClient
                     {
                         DebugLogFileName = "NordelixSoapClient" + _Name + ".log";
                     }
-                    _NordelixSessionObj = new NordelixSessionForCommonClientNet.NordelixSession(_Options.ExMapDir, DebugLogFileName);
+                    _NordelixSessionObj = new NordelixSession(_Options.ExMapDir, DebugLogFileName);
                 }
                 _Index = Index;
             }

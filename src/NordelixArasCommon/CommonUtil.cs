@@ -1,0 +1,10 @@
+namespace NordelixArasCommon
+{
+    public static class CommonUtil
+    {
+        public static bool IsNullOrEmpty(string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
+    }
+}
