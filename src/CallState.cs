@@ -79,7 +79,7 @@ namespace ValriTor
   {
     public NordelixIpcPing()
     {
-      MethodName = "ValriTor.NordelixIpcPing.Execute";
+      MethodName = "ValriTor.NordelixState.NordelixIpcPing.Execute";
       ClassName = "NordelixIpcPing";
     }
 
@@ -91,7 +91,8 @@ namespace ValriTor
     {
       if (callState != null)
       {
-        string tag = callState.Tag as string;
+        // Over the pipe a Tag arrives as a JsonElement.
+        string tag = callState.Tag is System.Text.Json.JsonElement element ? element.ToString() : callState.Tag as string;
         if (tag != null && tag == "Ping")
         {
           callState.Tag = "Pong";

@@ -64,7 +64,7 @@ namespace ValriTor
           {
             _Client = new IpcClient(this._LogInformationWriter);
 
-            // With an explicit pipe name no connection attempt or server start happens here.
+            // With an explicit pipe name only that pipe is connected; no server is started.
             if (string.IsNullOrEmpty(pipeName))
             {
               pipeName = _Client.GeneratePipeName(CallState);
@@ -118,6 +118,10 @@ namespace ValriTor
                   }
                 }
               }
+            }
+            else
+            {
+              _Client.ConnectServer(pipeName, timeout: 50);
             }
             if (_LogInformationWriter != null) _LogInformationWriter.Flush();
           }
@@ -178,6 +182,10 @@ namespace ValriTor
                 }
               }
             }
+          }
+          else
+          {
+            _Client.ConnectServer(pipeName, timeout: 50);
           }
           if (_LogInformationWriter != null) _LogInformationWriter.Flush();
         }

@@ -83,8 +83,12 @@ namespace ValriTor.IPC
             {
                 IpcClientStream.Connect(ConnectTimeout);
                 // Message read mode lets ReceiveMessage use IsMessageComplete to tell where one
-                // reply ends. It can only be set after Connect.
-                IpcClientStream.ReadMode = PipeTransmissionMode.Message;
+                // reply ends. It can only be set after Connect, and only on Windows: elsewhere
+                // pipes carry bytes and ReceiveMessage ends a reply with its JSON document.
+                if (OperatingSystem.IsWindows())
+                {
+                    IpcClientStream.ReadMode = PipeTransmissionMode.Message;
+                }
                 Log("Connected to IPC server.",3);
                 return IpcClientStream;
             }

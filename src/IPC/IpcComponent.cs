@@ -30,10 +30,11 @@ namespace ValriTor.IPC
         protected NamedPipeServerStream GetServerStream(string pipeName)
         {
             // Only one server instance is allowed per pipe name. A second helper creating the same
-            // name fails with IOException, and IpcServer shuts down on that.
+            // name fails with IOException, and IpcServer shuts down on that. Message mode exists
+            // on Windows only; elsewhere the pipe carries bytes.
             return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
-                PipeTransmissionMode.Message, PipeOptions.Asynchronous, BUFFER_SIZE,
-                BUFFER_SIZE);
+                OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
+                PipeOptions.Asynchronous, BUFFER_SIZE, BUFFER_SIZE);
         }
 
         public NamedPipeClientStream GetClientStream(string pipeName)
@@ -61,7 +62,7 @@ namespace ValriTor.IPC
                 StateJSONstreamWriter.Flush();
                 StateJSONStream.Position = 0;
                 // The whole JSON goes out in one write, so in message mode it arrives as a single
-                // message.
+                // message. In byte mode the reader ends it where the JSON document ends.
                 StateJSONStream.WriteTo(Stream);
             }
             catch (ObjectDisposedException e)
@@ -81,15 +82,29 @@ namespace ValriTor.IPC
             byte[] BUFFER = new byte[BUFFER_SIZE];
             long Position;
             bool isKeepAliveMessage = true;
-            // Reading goes on while keep-alives arrive and until a real message is complete. If
-            // the pipe closes, the loop stops with whatever has been read.
-            while ((isKeepAliveMessage || !Stream.IsMessageComplete) && Stream.IsConnected)
+            // Reading goes on while keep-alives arrive and until a real message is complete: in
+            // message mode at the message's end, in byte mode when the bytes read so far hold one
+            // whole JSON document. If the pipe closes (in byte mode a read returns 0), the loop
+            // stops with whatever has been read.
+            while ((isKeepAliveMessage || !IsMessageComplete(Stream, ms)) && Stream.IsConnected)
             {
                 Position = ms.Position;
 
                 int ByteCount = Stream.Read(BUFFER, 0, BUFFER.Length);
+                if (ByteCount == 0 && !OperatingSystem.IsWindows())
+                {
+                    break;
+                }
 
-                ms.Write(BUFFER, 0, ByteCount);
+                // In byte mode keep-alives may arrive in the same read as the reply that follows
+                // them: those before the reply's first byte are skipped.
+                int Start = 0;
+                while (!OperatingSystem.IsWindows() && ms.Position == 0 && Start + 1 < ByteCount
+                    && BUFFER[Start] == PIPE_KEEP_ALIVE[0] && BUFFER[Start + 1] == PIPE_KEEP_ALIVE[1])
+                {
+                    Start += PIPE_KEEP_ALIVE.Length;
+                }
+                ms.Write(BUFFER, Start, ByteCount - Start);
                 if ((ByteCount == PIPE_KEEP_ALIVE.Length) && (BUFFER[0] == PIPE_KEEP_ALIVE[0]))
                 {
                     // Rewinding makes the next data overwrite the keep-alive bytes, so they never
@@ -140,6 +155,16 @@ namespace ValriTor.IPC
                 return null;
             }
         }
+        private static bool IsMessageComplete(PipeStream Stream, MemoryStream ms)
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                return Stream.IsMessageComplete;
+            }
+            Utf8JsonReader Reader = new Utf8JsonReader(new ReadOnlySpan<byte>(ms.GetBuffer(), 0, (int)ms.Position), false, default);
+            return Reader.Read() && Reader.TrySkip();
+        }
+
         public virtual void Dispose()
         {
             IsDisposing = true;

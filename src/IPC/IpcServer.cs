@@ -21,6 +21,7 @@ namespace ValriTor.IPC
         private readonly NordelixSession _Session;
         private readonly string _PipeName;
         private readonly Timer _ShutdownTimer;
+        private readonly Timer _MaxTimeTimer;
         private readonly Timer _ArasHeartBeatTimer;
         private NamedPipeServerStream? _IpcServerStream;
 
@@ -54,6 +55,8 @@ namespace ValriTor.IPC
                             DebugTextWriter.WriteLine(".nordelixXmapTrace.");
                             DebugTextWriter.Flush();
                             System.Diagnostics.Trace.Listeners.Add(DebugTextWriter);
+                            // Written at once: nothing flushes the listeners when the helper ends.
+                            System.Diagnostics.Trace.AutoFlush = true;
                     }
                         catch
                     {
@@ -101,7 +104,7 @@ namespace ValriTor.IPC
             int CLIENTMAXTIME_Int = Convert.ToInt32(CLIENTMAXTIME_String);
             int CLIENTMAXTIME = CLIENTMAXTIME_Int * 1000;
             TraceInformation("IpcServer.IpcServer -> Timeout:'" + CLIENTMAXTIME_String + "', TimeoutValSec:'" + CLIENTMAXTIME_Int.ToString() + "', CLIENTMAXTIME:'" + CLIENTMAXTIME.ToString() + "'");
-            _ShutdownTimer = new Timer(
+            _MaxTimeTimer = new Timer(
                 a =>
                 {
                     TraceInformation("MaxTime timeout (" + CLIENTMAXTIME.ToString() + ") reached.");
@@ -110,7 +113,7 @@ namespace ValriTor.IPC
             );
             TraceInformation("Maxtime Timer started (" + CLIENTMAXTIME.ToString() + ")");
             // One-shot: it fires once, CLIENTMAXTIME ms after start.
-            _ShutdownTimer.Change(CLIENTMAXTIME, Timeout.Infinite);
+            _MaxTimeTimer.Change(CLIENTMAXTIME, Timeout.Infinite);
 
 
             // The idle timeout is set in seconds, 1800 by default. Requests stop it, and the end

@@ -139,6 +139,7 @@ namespace ValriTor.NordelixArasFileClient
                 CreateThumbnailWithWindows = "true";
 
                 ClassName = "FileClientCallState";
+                MethodName = "ValriTor.NordelixArasFileClient.FileClient.Execute";
             }
 
             public override string ToString()

@@ -20,6 +20,7 @@ namespace ValriTor.NordelixArasSoapClient
             public SoapClientCallState()
             {
                 ClassName = "SoapClientCallState";
+                MethodName = "ValriTor.NordelixArasSoapClient.SoapClient.Execute";
             }
 
             public string RequestFileName { get; set; }
