@@ -101,6 +101,7 @@ namespace Aras.IOME
         /// </summary>
         public Hashtable DownloadFiles(string folder, int threads)
         {
+            Directory.CreateDirectory(folder);
             Hashtable results = Hashtable.Synchronized(new Hashtable());
             Parallel.ForEach(Files(), new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, threads) }, file =>
             {
