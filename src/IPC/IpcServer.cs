@@ -285,11 +285,24 @@ namespace ValriTor.IPC
                 finally
                 {
                     // After a failure the stream is disposed and cleared, so the next pass creates
-                    // a fresh pipe for the next client.
+                    // a fresh pipe for the next client. Outside Windows a pipe that had a client is
+                    // only disconnected and waits again: disposing it would drop a client that
+                    // has connected meanwhile.
                     if (!connected && (_IpcServerStream != null))
                     {
-                        _IpcServerStream.Dispose();
-                        _IpcServerStream = null;
+                        try
+                        {
+                            if (OperatingSystem.IsWindows() || IsDisposing)
+                            {
+                                throw new InvalidOperationException();
+                            }
+                            _IpcServerStream.Disconnect();
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            _IpcServerStream.Dispose();
+                            _IpcServerStream = null;
+                        }
                     }
                 }
             }
