@@ -128,6 +128,37 @@ namespace ValriTor.Tests
             Assert.Contains("Received message from IPC server.", File.ReadAllText(Path.Combine(logDir, "NordelixClientLog.txt")));
         }
 
+        [Fact]
+        public void AReplyIsReadWholeWithTheKeepAlivesBeforeItSkipped()
+        {
+            string pipe = "FRAMING_" + Guid.NewGuid().ToString("N");
+            using (IpcClient reader = new IpcClient(null))
+            using (System.IO.Pipes.NamedPipeServerStream server = new System.IO.Pipes.NamedPipeServerStream(pipe, System.IO.Pipes.PipeDirection.InOut, 1,
+                System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous))
+            using (System.IO.Pipes.NamedPipeClientStream client = reader.GetClientStream(pipe))
+            {
+                client.Connect(5000);
+                server.WaitForConnection();
+                byte[] reply = System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new NordelixIpcPing { Tag = "Pong", UID = "u1" }));
+                byte[] keepAlive = { (byte)'g', (byte)'\r' };
+                server.Write(keepAlive);
+                server.Flush();
+                Thread.Sleep(100);
+                // A keep-alive and the first part of the reply in one read, the rest later.
+                server.Write(keepAlive.Concat(reply.Take(10)).ToArray());
+                server.Flush();
+                Thread.Sleep(100);
+                server.Write(reply.Skip(10).ToArray());
+
+                NordelixIpcPing received = Assert.IsType<NordelixIpcPing>(reader.ReceiveMessage(client));
+                Assert.Equal("u1", received.UID);
+                Assert.Equal("Pong", received.Tag.ToString());
+
+                server.Disconnect();
+                Assert.Null(reader.ReceiveMessage(client));
+            }
+        }
+
         private static string Cmdline(Process process)
         {
             try
