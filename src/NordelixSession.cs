@@ -781,7 +781,8 @@ namespace ValriTor
                     string BE1 = "<faultstring><!\\[CDATA\\[";
                     string BE2 = "\\]\\]<!\\[CDATA\\[<</faultstring>";
 
-                    string regex = BE1 + ".*" + BE2;
+                    // The text between the two markers is the server's own fault text.
+                    string regex = BE1 + "(.*)" + BE2;
 
                     string soap = "";
 
@@ -789,15 +790,9 @@ namespace ValriTor
                     {
                         if (m.Success && m.Groups.Count > 0)
                         {
-                            soap = m.Value;
+                            soap = m.Groups[1].Value;
                             break;
                         }
-                    }
-
-                    if (!string.IsNullOrEmpty(soap))
-                    {
-                        soap = soap.TrimStart(BE1.ToCharArray());
-                        soap = soap.TrimEnd(BE2.ToCharArray());
                     }
 
                     Log("NordelixSession.CheckItem -> FaultString:'" + soap + "'");

@@ -69,6 +69,14 @@ namespace ValriTor.Tests
             Assert.Equal((int)CommonClientExitCode.Error, _Aras.Run(missing));
             Assert.Contains("NoSuchRequest.xml", Response(xmap, "Missing").SelectSingleNode("/error/soapFault/soapFaultString").InnerText);
 
+            // Post-processed, a fault gives the text that the server wrapped in its fault string.
+            File.WriteAllText(Path.Combine(xmap, "Wrapped.xml"), "<AML><Item type='CAD' action='&lt;faultstring&gt;&lt;![CDATA[inner text]]&lt;![CDATA[&lt;&lt;/faultstring&gt;'/></AML>");
+            SoapClient.SoapClientCallState wrapped = _Aras.Soap(xmap, "Wrapped");
+            wrapped.RequestFileName = "Wrapped.xml";
+            wrapped.ParamsStr = "PostProcessClientSoapErrors=true";
+            Assert.Equal((int)CommonClientExitCode.CheckItemException, _Aras.Run(wrapped));
+            Assert.Equal("<error><soapFault><soapFaultCode /><soapFaultString>inner text</soapFaultString></soapFault></error>", Response(xmap, "Wrapped").DocumentElement.OuterXml);
+
             // A failed custom token login: the URL check adds its finding as the fault's detail.
             SoapClient.SoapClientCallState token = _Aras.Soap(xmap, "Token", "", "");
             token.SoapTargetUrl = dead.SoapTargetUrl;
