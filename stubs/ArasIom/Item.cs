@@ -278,17 +278,10 @@ namespace Aras.IOM
             return FaultText("detail");
         }
 
+        /// <summary>A part of this error item's fault, made where missing.</summary>
         private XmlElement FaultPart(string name)
         {
             XmlElement fault = Fault();
-            if (fault == null)
-            {
-                Item error = Innovator.newError("");
-                dom = error.dom;
-                node = null;
-                nodeList = null;
-                fault = Fault();
-            }
             XmlElement part = fault[name];
             if (part == null)
             {
