@@ -290,15 +290,20 @@ namespace ValriTor.IPC
                     // has connected meanwhile.
                     if (!connected && (_IpcServerStream != null))
                     {
-                        try
+                        bool kept = false;
+                        if (!OperatingSystem.IsWindows() && !IsDisposing)
                         {
-                            if (OperatingSystem.IsWindows() || IsDisposing)
+                            try
                             {
-                                throw new InvalidOperationException();
+                                _IpcServerStream.Disconnect();
+                                kept = true;
                             }
-                            _IpcServerStream.Disconnect();
+                            catch (InvalidOperationException)
+                            {
+                                // The pipe never had a client.
+                            }
                         }
-                        catch (InvalidOperationException)
+                        if (!kept)
                         {
                             _IpcServerStream.Dispose();
                             _IpcServerStream = null;
