@@ -134,10 +134,16 @@ internal class ArasServer
                 contentType = "application/octet-stream";
                 answer = Vault(request.HttpMethod, path.Substring("/vault/".Length), body, session, out status);
             }
-            else
+            else if ((request.HttpMethod == "GET" || request.HttpMethod == "HEAD") && (path == "/" || path.EndsWith("/Server/InnovatorServer.aspx", StringComparison.OrdinalIgnoreCase)))
             {
                 contentType = "text/plain";
                 answer = Encoding.UTF8.GetBytes("Aras Innovator stand-in; databases: " + string.Join(",", _Databases));
+            }
+            else
+            {
+                status = 404;
+                contentType = "text/plain";
+                answer = Encoding.UTF8.GetBytes("Not found: " + request.HttpMethod + " " + path);
             }
             answer = Compress(answer, request.Headers["Accept-Encoding"], context.Response);
         }
@@ -300,10 +306,11 @@ internal class ArasServer
             }
             answer.DocumentElement.FirstChild.AppendChild(result);
         }
-        catch (Fault fault)
+        catch (Exception e)
         {
+            // An error the server did not mean answers as a fault too.
             status = 500;
-            answer.DocumentElement.FirstChild.AppendChild(FaultElement(answer, fault));
+            answer.DocumentElement.FirstChild.AppendChild(FaultElement(answer, e as Fault ?? new Fault("SOAP-ENV:Server", e.Message, e.ToString())));
         }
         return answer.OuterXml;
     }
@@ -631,7 +638,7 @@ internal class ArasServer
         if (query != null && query.GetAttribute("select") != "")
         {
             select = query.GetAttribute("select").Split(',').Select(s => s.Trim())
-                .ToDictionary(s => s.Replace("(*)", ""), s => s.EndsWith("(*)"));
+                .GroupBy(s => s.Replace("(*)", "")).ToDictionary(g => g.Key, g => g.Any(s => s.EndsWith("(*)")));
         }
         List<XmlElement> properties = item.ChildNodes.OfType<XmlElement>().ToList();
         if (item["keyed_name"] == null)

@@ -157,7 +157,7 @@ namespace ValriTor.Tests
             string marker = "/logmark/" + Guid.NewGuid().ToString("N");
             using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient())
             {
-                client.GetStringAsync(Url + marker).Wait();
+                client.GetAsync(Url + marker).Wait();
             }
             SpinWait.SpinUntil(() => _Log.Any(line => line.Contains(marker)), 10000);
         }

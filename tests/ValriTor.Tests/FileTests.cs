@@ -60,12 +60,16 @@ namespace ValriTor.Tests
             FileClientCallState state = _Aras.Files(xmap, "download",
                 "# native and derived file of P-1",
                 "1|C0000000000000000000000000000001|P-1|native_file|F0000000000000000000000000000001|1|0|" + Path.Combine(target, "part.CATPart"),
-                "2|C0000000000000000000000000000001|P-1|viewable_file|-|1|0|" + Path.Combine(target, "part.pdf"));
+                "2|C0000000000000000000000000000001|P-1|viewable_file|-|1|0|" + Path.Combine(target, "part.pdf"),
+                "3|C000000000000000000000000000000A|P-10|native_file|F0000000000000000000000000000072|1|0|" + Path.Combine(target, "sub", "renamed.CATPart"));
+            state.SoapTargetUrl = _Aras.Url + "/";
+            state.User = state.Password = "";
 
             Assert.Equal(0, _Aras.Run(state));
-            Assert.Equal(new[] { "OK part.CATPart", "OK part.pdf" }, Rows(xmap, "download"));
+            Assert.Equal(new[] { "OK part.CATPart", "OK part.pdf", "OK working.CATPart" }, Rows(xmap, "download"));
             Assert.Equal("content of part.CATPart", File.ReadAllText(Path.Combine(target, "part.CATPart")));
             Assert.Equal("content of part.pdf", File.ReadAllText(Path.Combine(target, "part.pdf")));
+            Assert.Equal("content of working.CATPart", File.ReadAllText(Path.Combine(target, "sub", "renamed.CATPart")));
 
             state = _Aras.Files(xmap, "download", "1|C0000000000000000000000000000001|P-1|native_file|F00000000000000000000000000000FF|1|0|" + Path.Combine(xmap, "none.CATPart"));
             Assert.Equal(4, _Aras.Run(state));
