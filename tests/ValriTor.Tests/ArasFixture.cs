@@ -254,6 +254,24 @@ namespace ValriTor.Tests
             return Process.Start(start);
         }
 
+        /// <summary>Waits until a helper listens on the pipe; the probe's empty connection is dropped by it.</summary>
+        public static void WaitUntilListening(string pipe)
+        {
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                using System.IO.Pipes.NamedPipeClientStream probe = new System.IO.Pipes.NamedPipeClientStream(pipe);
+                try
+                {
+                    probe.Connect(100);
+                    return true;
+                }
+                catch (TimeoutException)
+                {
+                    return false;
+                }
+            }, 20000), "no helper listens on " + pipe);
+        }
+
         public void Dispose()
         {
             foreach (string pipe in _Pipes.Append(new IpcClient(null).GeneratePipeName(new NordelixIpcPing())))

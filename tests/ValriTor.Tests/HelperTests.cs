@@ -60,7 +60,7 @@ namespace ValriTor.Tests
             string xmap = _Aras.NewXmap("meet");
             using (Process started = ArasFixture.StartHelper("\"" + _Aras.PipeName(xmap) + "\""))
             {
-                Thread.Sleep(500);
+                ArasFixture.WaitUntilListening(_Aras.PipeName(xmap));
                 Assert.Equal(0, _Aras.Run(_Aras.Soap(xmap, "Logout")));
                 Assert.Single(ArasFixture.Helpers(), p => Cmdline(p).Contains(_Aras.PipeName(xmap)));
             }
@@ -68,7 +68,7 @@ namespace ValriTor.Tests
             string pipe = "VALRITOR_TEST_" + Guid.NewGuid().ToString("N");
             using (Process helper = ArasFixture.StartHelper(pipe))
             {
-                Thread.Sleep(500);
+                ArasFixture.WaitUntilListening(pipe);
                 NordelixIpcPing ping = new NordelixIpcPing { Tag = "Ping" };
                 Assert.Equal(0, _Aras.Run(ping, pipe));
                 Assert.Equal("Pong", ping.Tag.ToString());
