@@ -254,22 +254,11 @@ namespace ValriTor.Tests
             return Process.Start(start);
         }
 
-        /// <summary>Waits until a helper listens on the pipe; the probe's empty connection is dropped by it.</summary>
+        /// <summary>Waits until a helper listens on the pipe (Connect retries meanwhile); the helper drops the empty connection.</summary>
         public static void WaitUntilListening(string pipe)
         {
-            Assert.True(SpinWait.SpinUntil(() =>
-            {
-                using System.IO.Pipes.NamedPipeClientStream probe = new System.IO.Pipes.NamedPipeClientStream(pipe);
-                try
-                {
-                    probe.Connect(100);
-                    return true;
-                }
-                catch (TimeoutException)
-                {
-                    return false;
-                }
-            }, 20000), "no helper listens on " + pipe);
+            using System.IO.Pipes.NamedPipeClientStream probe = new System.IO.Pipes.NamedPipeClientStream(pipe);
+            probe.Connect(20000);
         }
 
         public void Dispose()
