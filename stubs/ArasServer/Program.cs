@@ -99,7 +99,8 @@ internal class ArasServer
             Session session = SessionOf(request.Headers["Authorization"]);
             Console.WriteLine("{0} {1} action={2} user={3} encoding={4} {5}", request.HttpMethod, path, request.Headers["SOAPAction"],
                 session == null ? "" : Prop(_ById[session.UserId], "login_name"), encoding, Encoding.UTF8.GetString(body).Replace('\n', ' '));
-            if (path.EndsWith("/Server/InnovatorServer.aspx", StringComparison.OrdinalIgnoreCase) && request.HttpMethod == "POST")
+            bool serverPage = path.EndsWith("/Server/InnovatorServer.aspx", StringComparison.OrdinalIgnoreCase);
+            if (serverPage && request.HttpMethod == "POST")
             {
                 answer = Encoding.UTF8.GetBytes(Soap(request.Headers["SOAPAction"], Encoding.UTF8.GetString(body), session, out status));
             }
@@ -134,7 +135,7 @@ internal class ArasServer
                 contentType = "application/octet-stream";
                 answer = Vault(request.HttpMethod, path.Substring("/vault/".Length), body, session, out status);
             }
-            else if ((request.HttpMethod == "GET" || request.HttpMethod == "HEAD") && (path == "/" || path.EndsWith("/Server/InnovatorServer.aspx", StringComparison.OrdinalIgnoreCase)))
+            else if ((request.HttpMethod == "GET" || request.HttpMethod == "HEAD") && (path == "/" || serverPage))
             {
                 contentType = "text/plain";
                 answer = Encoding.UTF8.GetBytes("Aras Innovator stand-in; databases: " + string.Join(",", _Databases));
