@@ -237,24 +237,36 @@ namespace ValriTor.IPC
 							}
 						}, _IpcServerStream, PIPE_KEEP_ALIVE_INTERVAL, PIPE_KEEP_ALIVE_INTERVAL);
 
-						if (call.MethodName == "ValriTor.NordelixArasFileClient.FileClient.Execute")
+						try
 						{
-							ValriTor.NordelixArasFileClient.FileClient.Execute(_Session, call);
+							if (call.MethodName == "ValriTor.NordelixArasFileClient.FileClient.Execute")
+							{
+								ValriTor.NordelixArasFileClient.FileClient.Execute(_Session, call);
+							}
+							else if (call.MethodName == "ValriTor.NordelixArasSoapClient.SoapClient.Execute")
+							{
+								ValriTor.NordelixArasSoapClient.SoapClient.Execute(_Session, call);
+							}
+							else if (call.MethodName == "ValriTor.NordelixState.NordelixIpcPing.Execute")
+							{
+								NordelixIpcPing.Execute(_Session, call);
+							}
 						}
-						else if (call.MethodName == "ValriTor.NordelixArasSoapClient.SoapClient.Execute")
+						finally
 						{
-							ValriTor.NordelixArasSoapClient.SoapClient.Execute(_Session, call);
-						}
-						else if (call.MethodName == "ValriTor.NordelixState.NordelixIpcPing.Execute")
-						{
-							NordelixIpcPing.Execute(_Session, call);
-						}
-
-						// The timer must be stopped before the result is sent so no keep-alive
-						// lands after the reply.
-						if (keepAliveTimer != null)
-						{
-							keepAliveTimer.Dispose();
+							// The timer must be stopped before the result is sent, also when the
+							// call throws, and a running keep-alive is waited for, so no keep-alive
+							// lands after the reply or on a disposed pipe.
+							if (keepAliveTimer != null)
+							{
+								using (ManualResetEvent keepAliveStopped = new ManualResetEvent(false))
+								{
+									if (keepAliveTimer.Dispose(keepAliveStopped))
+									{
+										keepAliveStopped.WaitOne();
+									}
+								}
+							}
 						}
 
 						call.State = "EXECUTED";

@@ -178,18 +178,30 @@ namespace ValriTor.IPC
             }
             int HEARTBEAT_TIMEOUT_Int = Convert.ToInt32(HEARTBEAT_TIMEOUT_String);
             this.HEARTBEAT_TIMEOUT = HEARTBEAT_TIMEOUT_Int * 1000;
-            // While the helper is idle, this timer sends an ArasHeartBeat through the session and
-            // then rearms itself. Each received message stops it, and the end of the message
-            // restarts it.
+            // While the helper is idle, this timer sends an ArasHeartBeat through the session, when
+            // it is logged in, and then rearms itself. Each received message stops it, and the end
+            // of the message restarts it. Like the idle shutdown, it takes the write lock, so it
+            // never runs beside a request.
             _ArasHeartBeatTimer = new Timer(
                 a =>
                 {
-                    TraceInformation("ArasHeartBeat timeout (" + HEARTBEAT_TIMEOUT.ToString() + ") reached.");
-                    SoapClientCallState ArasHeartBeatState = new SoapClientCallState();
-                    ArasHeartBeatState.Action = "ArasHeartBeat";
-                    ArasHeartBeatState.NumberOfParallelRequests = 1;  // for NORDELIX implementation we need to obtain one instance of innovator to do the HeartBeat.
-                    ValriTor.NordelixArasSoapClient.SoapClient.Execute(_Session, ArasHeartBeatState);
-                    _ArasHeartBeatTimer.Change(HEARTBEAT_TIMEOUT, Timeout.Infinite);
+                    _shutdownLock.EnterWriteLock();
+                    try
+                    {
+                        TraceInformation("ArasHeartBeat timeout (" + HEARTBEAT_TIMEOUT.ToString() + ") reached.");
+                        SoapClientCallState ArasHeartBeatState = new SoapClientCallState();
+                        ArasHeartBeatState.Action = "ArasHeartBeat";
+                        ArasHeartBeatState.NumberOfParallelRequests = 1;  // for NORDELIX implementation we need to obtain one instance of innovator to do the HeartBeat.
+                        if (_Session.InnovatorObj != null)
+                        {
+                            ValriTor.NordelixArasSoapClient.SoapClient.Execute(_Session, ArasHeartBeatState);
+                        }
+                        _ArasHeartBeatTimer.Change(HEARTBEAT_TIMEOUT, Timeout.Infinite);
+                    }
+                    finally
+                    {
+                        _shutdownLock.ExitWriteLock();
+                    }
                 }
             );
             TraceInformation("HeartBeat timeout started (" + HEARTBEAT_TIMEOUT.ToString() + ")");
@@ -315,12 +327,15 @@ namespace ValriTor.IPC
 
         private bool StartAsyncReceive()
         {
-            // The read lock is held across receive and execution. The idle-shutdown callback needs
-            // the write lock and waits meanwhile.
-            _shutdownLock.EnterReadLock();
+            // The read lock is taken once a message is in and held across its execution. The
+            // idle-shutdown callback needs the write lock and waits meanwhile; while the helper
+            // waits for a message, it can shut down.
+            bool locked = false;
             try
             {
                 NordelixState CallState = ReceiveMessage(_IpcServerStream);
+                _shutdownLock.EnterReadLock();
+                locked = true;
                 if (CallState != null)
                 {
                     TraceInformation("Shutdown timeout stopped (" + SHUTDOWN_TIMEOUT.ToString() + ")");
@@ -368,25 +383,37 @@ namespace ValriTor.IPC
                                 },
                                 _IpcServerStream,
                                 PIPE_KEEP_ALIVE_INTERVAL, PIPE_KEEP_ALIVE_INTERVAL);
-                        // The method name picks the handler. An unknown name runs nothing but
-                        // still gets an EXECUTED reply.
-                        if (MethodCallState.MethodName == "ValriTor.NordelixArasFileClient.FileClient.Execute")
+                        try
                         {
-                            ValriTor.NordelixArasFileClient.FileClient.Execute(_Session, MethodCallState);
+                            // The method name picks the handler. An unknown name runs nothing but
+                            // still gets an EXECUTED reply.
+                            if (MethodCallState.MethodName == "ValriTor.NordelixArasFileClient.FileClient.Execute")
+                            {
+                                ValriTor.NordelixArasFileClient.FileClient.Execute(_Session, MethodCallState);
+                            }
+                            else if (MethodCallState.MethodName == "ValriTor.NordelixArasSoapClient.SoapClient.Execute")
+                            {
+                                ValriTor.NordelixArasSoapClient.SoapClient.Execute(_Session, MethodCallState);
+                            }
+                            else if (MethodCallState.MethodName == "ValriTor.NordelixState.NordelixIpcPing.Execute")
+                            {
+                                NordelixIpcPing.Execute(_Session, MethodCallState);
+                            }
                         }
-                        else if (MethodCallState.MethodName == "ValriTor.NordelixArasSoapClient.SoapClient.Execute")
+                        finally
                         {
-                            ValriTor.NordelixArasSoapClient.SoapClient.Execute(_Session, MethodCallState);
-                        }
-                        else if (MethodCallState.MethodName == "ValriTor.NordelixState.NordelixIpcPing.Execute")
-                        {
-                            NordelixIpcPing.Execute(_Session, MethodCallState);
-                        }
-
-                        // Keep-alives stop before the reply is written.
-                        if (keepAliveTimer != null)
-                        {
-                            keepAliveTimer.Dispose();
+                            // Keep-alives stop before the reply is written, also when the handler
+                            // throws, and a keep-alive being written is waited for.
+                            if (keepAliveTimer != null)
+                            {
+                                using (ManualResetEvent keepAliveStopped = new ManualResetEvent(false))
+                                {
+                                    if (keepAliveTimer.Dispose(keepAliveStopped))
+                                    {
+                                        keepAliveStopped.WaitOne();
+                                    }
+                                }
+                            }
                         }
 
                         MethodCallState.State = "EXECUTED";
@@ -432,7 +459,10 @@ namespace ValriTor.IPC
                     TraceInformation("HeartBeat timeout started (" + HEARTBEAT_TIMEOUT.ToString() + ")");
                     _ArasHeartBeatTimer.Change(HEARTBEAT_TIMEOUT, Timeout.Infinite);
                 }
-                _shutdownLock.ExitReadLock();
+                if (locked)
+                {
+                    _shutdownLock.ExitReadLock();
+                }
             }
 
         }
@@ -450,7 +480,7 @@ namespace ValriTor.IPC
             {
                 base.Dispose();
                 _ShutdownTimer.Dispose();
-                _IpcServerStream.Dispose();
+                _IpcServerStream?.Dispose();
             }
         }
     }

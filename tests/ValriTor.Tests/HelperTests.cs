@@ -97,6 +97,15 @@ namespace ValriTor.Tests
             Assert.InRange(watch.ElapsedMilliseconds, 900, 9000);
             Assert.Contains("Shutdown timeout (1000) reached.", File.ReadAllText(Path.Combine(logDir, "NordelixTraceLog.csv")));
 
+            // A client that connects and stays silent does not keep the helper past its idle time.
+            string silent = "SILENT_" + Guid.NewGuid().ToString("N");
+            using (Process idle = ArasFixture.StartHelper(silent, ("NORDELIX_CLIENTPROCESS_TIMEOUT", "1")))
+            using (System.IO.Pipes.NamedPipeClientStream client = new System.IO.Pipes.NamedPipeClientStream(silent))
+            {
+                client.Connect(20000);
+                Assert.True(idle.WaitForExit(10000));
+            }
+
             string pipe = "OLD_" + Guid.NewGuid().ToString("N");
             watch.Restart();
             using (Process old = ArasFixture.StartHelper(pipe, ("NORDELIX_CLIENTPROCESS_MAXTIME", "2")))
@@ -118,6 +127,28 @@ namespace ValriTor.Tests
                 Assert.True(old.WaitForExit(5000));
             }
             Assert.InRange(watch.ElapsedMilliseconds, 1900, 10000);
+        }
+
+        [Fact]
+        public void TheHelperOutlivesARequestThatThrowsAndHeartBeatsWithoutALogin()
+        {
+            string pipe = "THROWS_" + Guid.NewGuid().ToString("N");
+            using (Process helper = ArasFixture.StartHelper(pipe, ("NORDELIX_CLIENTPROCESS_HEARTBEATTIMEOUT", "1")))
+            {
+                ArasFixture.WaitUntilListening(pipe);
+                // Without a number of parallel requests SoapClient throws, and no reply comes.
+                ValriTor.NordelixArasSoapClient.SoapClient.SoapClientCallState state = _Aras.Soap(_Aras.NewXmap("throws"), "Query");
+                state.NumberOfParallelRequests = 0;
+                Assert.Equal(-10, _Aras.Run(state, pipe));
+
+                // Past a keep-alive interval and a heartbeat of the session that never logged in.
+                Thread.Sleep(2500);
+                Assert.False(helper.HasExited);
+                NordelixIpcPing ping = new NordelixIpcPing { Tag = "Ping" };
+                Assert.Equal(0, _Aras.Run(ping, pipe));
+                _Aras.Run(new NordelixIpcServerShutdown(), pipe);
+                Assert.True(helper.WaitForExit(10000));
+            }
         }
 
         [Fact]
