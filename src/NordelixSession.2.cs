@@ -122,13 +122,13 @@ namespace ValriTor
 
 		public string GetDefaultVault()
 		{
-			// The vault id is resolved once and cached for the life of this object. Logout and
-			// re-login in the shown code do not reset it.
+			// The vault id is resolved once and cached until Logout, so a login as another user
+			// resolves that user's vault.
 			if (_DefaultVault == null)
 			{
 				string amlQueryDefaultVaultInfo = "<AML>\r\n<Item type=\"User\" action=\"get\" select=\"login_name,keyed_name,default_vault\">\r\n<id>" + InnovatorObj.getUserID() + "</id>\r\n<default_vault>\r\n\t<Item type=\"Vault\" action=\"get\" select=\"id,name,vault_url\" />\r\n</default_vault>\r\n</Item>\r\n</AML>";
 				Item vaultInfo = _InnovatorObj.applyAML(amlQueryDefaultVaultInfo);
-				if (vaultInfo == null || vaultInfo.isError())
+				if (vaultInfo == null || vaultInfo.isError() || vaultInfo.getPropertyItem("default_vault") == null)
 				{
 					throw new NordelixClientSessionException("No Vault Server configured for current user. Can not up-/download files.");
 				}
@@ -247,6 +247,11 @@ namespace ValriTor
 			else
 			{
 				Log("NordelixSession.Login -> LoginDatabase:'" + LoginDatabase + "'");
+				// A session that is not reused is logged out before it is replaced.
+				if (sameDatabase)
+				{
+					this.Logout();
+				}
 				// GetConnection runs on the thread pool and is then waited on with .Result. This
 				// keeps the await continuations off any caller synchronization context that would
 				// otherwise deadlock the blocking wait.
@@ -409,6 +414,7 @@ namespace ValriTor
 
 			this._UserH = 0;
 			this._PasswordH = 0;
+			this._DefaultVault = null;
 		}
 
 		public Aras.IOM.Item GetNewestGenerationOfItem(string ItemType, string ItemId)
@@ -472,8 +478,8 @@ namespace ValriTor
 				//<faultstring><![CDATA[<![CDATA[The remote server returned an error: (500) Internal Server Error.]]]]><![CDATA[>
 				//<faultstring><![CDATA[<![CDATA[The remote server returned an error: (500) Internal Server Error.]]]]>
 
-				string faultstringStart = @"<faultstring><!\[CDATA\[";
-				string faultstringEnd = @"\]\]<!\[CDATA\[<</faultstring>";
+				string faultstringStart = @"<!\[CDATA\[";
+				string faultstringEnd = @"\]\]>";
 				string regex = faultstringStart + @".*" + faultstringEnd;
 				string url = "";
 
@@ -489,8 +495,8 @@ namespace ValriTor
 
 				if (!string.IsNullOrEmpty(url))
 				{
-					url = url.TrimStart(faultstringStart.ToCharArray());
-					url = url.TrimEnd(faultstringEnd.ToCharArray());
+					url = Regex.Replace(url, "^" + faultstringStart, "");
+					url = Regex.Replace(url, faultstringEnd + "$", "");
 				}
 
 				Log("NordelixSession.CheckItem -> FaultString:'" + url + "'");
@@ -615,8 +621,8 @@ namespace ValriTor
 				Log("NordelixSession.CheckSoapUrl -> Timeout: " + (timeout / 1000).ToString());
 
 				var requestUri = url;
-				var httpClient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(timeout) };
-				var response = httpClient.Send(new HttpRequestMessage(HttpMethod.Head, requestUri));
+				using var httpClient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(timeout) };
+				using var response = httpClient.Send(new HttpRequestMessage(HttpMethod.Head, requestUri));
 				var statusCode = (int)response.StatusCode; // statusCode=500 --> An error has occurred.
 				// Only status codes 500 through 510 produce a message. Any other response,
 				// including 4xx, returns "" and leaves the login error detail unchanged.

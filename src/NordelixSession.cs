@@ -242,7 +242,7 @@ namespace ValriTor
         /// </summary>
         public string GetDefaultVault()
         {
-            // The vault id is looked up once and then cached for the life of this object.
+            // The vault id is looked up once and then cached until Logout.
             if (_DefaultVault == null)
             {
                 string amlquery = @"<AML>
@@ -256,7 +256,7 @@ namespace ValriTor
 
                 var userResult = _InnovatorObj.applyAML(amlquery);
 
-                if (userResult == null || userResult.isError())
+                if (userResult == null || userResult.isError() || userResult.getPropertyItem("default_vault") == null)
                 {
                     throw new NordelixClientSessionException("No Vault Server configured for current user. Can not up-/download files.");
                 }
@@ -442,6 +442,12 @@ namespace ValriTor
             else
             {
                 Log("NordelixSession.Login -> LoginDatabase:'" + LoginDatabase + "'");
+
+                // A session that is not reused is logged out before it is replaced.
+                if (LoginDatabaseIsSame)
+                {
+                    Logout();
+                }
 
                 // On the dialog path this blocks the STA thread while GetConnection runs.
                 _Connection = GetConnection(User, Password, ConnectionString, LoginDatabase, CustomLoginTokenUrl, OAuthClientId, OAuthRedirectUri).GetAwaiter().GetResult();
@@ -709,9 +715,10 @@ namespace ValriTor
             }
 
             // The hashes are reset even when there was no connection, so the next login is never
-            // treated as a reuse.
+            // treated as a reuse. The next login looks up its own user's vault.
             _UserH = 0;
             _PasswordH = 0;
+            _DefaultVault = null;
         }
 
         /// <summary>
@@ -778,10 +785,11 @@ namespace ValriTor
 
                     string filestring = util.GetFirstXmlNodeValue(Item.dom.DocumentElement, new List<string>() { "SOAP-ENV:Body", "SOAP-ENV:Fault", "faultstring" });
 
-                    string BE1 = "<faultstring><!\\[CDATA\\[";
-                    string BE2 = "\\]\\]<!\\[CDATA\\[<</faultstring>";
+                    string BE1 = "<!\\[CDATA\\[";
+                    string BE2 = "\\]\\]>";
 
-                    // The text between the two markers is the server's own fault text.
+                    // The faultstring's text holds the server's own fault text wrapped once more
+                    // in CDATA markers: the text between them.
                     string regex = BE1 + "(.*)" + BE2;
 
                     string soap = "";
@@ -946,12 +954,12 @@ namespace ValriTor
                 }
                 Log("NordelixSession.CheckSoapUrl -> Timeout: " + (NORDELIX_SOAP_RECV_TIMEOUT / 1000).ToString());
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.Timeout = TimeSpan.FromMilliseconds(NORDELIX_SOAP_RECV_TIMEOUT);
 
                 // A HEAD request is sent. Only statuses 500 to 510 are reported; every other
                 // status, 404 included, counts as reachable.
-                var actionResponse = client.Send(new HttpRequestMessage(HttpMethod.Head, url));
+                using var actionResponse = client.Send(new HttpRequestMessage(HttpMethod.Head, url));
 
                 int code = (int)actionResponse.StatusCode;
 

@@ -323,11 +323,10 @@ namespace NordelixArasCommon
 		public void AddStringAttr(string name, string value, ref XmlElement xmlElem) {
 			XmlElement NewPropertyXmlElem = xmlElem.OwnerDocument.CreateElement("a");
 			NewPropertyXmlElem.SetAttribute("name", name);
-			// CreateTextNode already escapes on output, so the escaped text here is escaped again
-			// when serialized; a value "a&b" is written as "a&amp;amp;b". A null value makes
-			// Escape return null.
+			// CreateTextNode escapes on output, so the value goes in as it is; a value "a&b" is
+			// written as "a&amp;b".
 			NewPropertyXmlElem.AppendChild(xmlElem.OwnerDocument.CreateTextNode(
-				System.Security.SecurityElement.Escape(value)));
+				value));
 			xmlElem.AppendChild(NewPropertyXmlElem);
 		}
 		public void AddStringListAttr(string name, List<string> value, ref XmlElement xmlElem) {
@@ -339,7 +338,7 @@ namespace NordelixArasCommon
 			foreach (string val in value) {
 				XmlElement NewPropertyValXmlElem = xmlElem.OwnerDocument.CreateElement("v");
 				NewPropertyValXmlElem.AppendChild(xmlElem.OwnerDocument.CreateTextNode(
-					System.Security.SecurityElement.Escape(val)));
+					val));
 				NewPropertyXmlElem.AppendChild(NewPropertyValXmlElem);
 			}
 			xmlElem.AppendChild(NewPropertyXmlElem);

@@ -94,13 +94,13 @@ namespace ValriTor.NordelixArasFileClient
 
             /// <summary>
             /// ParamsStr is parsed once and cached, so later changes to ParamsStr are not seen.
-            /// Example: "A=1|B=2" gives {A:1, B:2}. A null ParamsStr throws.
+            /// Example: "A=1|B=2" gives {A:1, B:2}. A null ParamsStr gives no parameters.
             /// </summary>
             public IDictionary<string, string> GetParams()
             {
                 if (!_ParamsDictCreated)
                 {
-                    foreach (string param in ParamsStr.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string param in (ParamsStr ?? string.Empty).Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
                     {
                         // Empty parts are dropped, so "A=" or "A=b=c" fails the length check. A
                         // value therefore cannot be empty or contain '='.
@@ -714,10 +714,9 @@ namespace ValriTor.NordelixArasFileClient
                 ThumbTool ttt = new ThumbTool();
                 // Thumbnails are requested at 150x150 and saved as JPEG.
                 ttt.DesiredSize = new Size(150, 150);
-                Bitmap styleBuilderPreview = ttt.GetThumbNail(ThumbnailSourceFilePath);
-                // OpenWrite does not truncate. A shorter image written over an older, longer file
-                // keeps trailing bytes from the old file.
-                using (FileStream fs = ThumbFileInfo.OpenWrite())
+                // Create truncates, so an older, longer file keeps no trailing bytes.
+                using (Bitmap styleBuilderPreview = ttt.GetThumbNail(ThumbnailSourceFilePath))
+                using (FileStream fs = ThumbFileInfo.Create())
                 {
                     styleBuilderPreview.Save(fs, ImageFormat.Jpeg);
                 }
@@ -1755,7 +1754,7 @@ namespace ValriTor.NordelixArasFileClient
                 for (int index = 0; index < cadFileXmlNodes.Count; index++)
                 {
                     XmlElement CurrentCatNode = cadFileXmlNodes[index];
-                    if (CurrentCatNode.SelectNodes("attached_file[@keyed_name='" + kvp.Value.FileName + "']").Count > 0)
+                    if (CurrentCatNode.SelectNodes("attached_file").Cast<XmlElement>().Any(attachedFile => attachedFile.GetAttribute("keyed_name") == kvp.Value.FileName))
                     {
                         string cadFileId = CurrentCatNode.GetAttribute("id");
                         Session.Log("FileClient.CreateFilesAndUpdateCADFilesRelations -> CadFilesIdToDelete (" + (index + 1) + "/" + cadFileXmlNodes.Count + "):'" + kvp.Value.FileName + "' -> '" + cadFileId + "'");
@@ -1776,7 +1775,7 @@ namespace ValriTor.NordelixArasFileClient
                                     break;
                                 }
 
-                                if (!string.IsNullOrEmpty(cadFileStateXmlNode.InnerText))
+                                if (!keepAttrValueDict.ContainsKey(cadFileStateAttrString) && !string.IsNullOrEmpty(cadFileStateXmlNode.InnerText))
                                 {
                                     keepAttrValueDict.Add(cadFileStateAttrString, cadFileStateXmlNode.InnerText);
                                 }
@@ -1798,7 +1797,7 @@ namespace ValriTor.NordelixArasFileClient
 
                         //Remove old CADFiles relationship
                         DeleteCadFilesRelation(cadFileId);
-                    }//?if (CurrentCatNode.SelectNodes("attached_file[@keyed_name='" + kvp.Value.FileName + "']").Count > 0)
+                    }//?if (CurrentCatNode.SelectNodes("attached_file").Cast<XmlElement>().Any(attachedFile => attachedFile.GetAttribute("keyed_name") == kvp.Value.FileName))
                 }
 
                 if (isReadOnlyMultishapesFile)

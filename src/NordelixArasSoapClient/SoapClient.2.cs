@@ -267,8 +267,9 @@ namespace ValriTor.NordelixArasSoapClient
                         this._NordelixSessionObj.DebugWriter.Flush();
                     }
                     // AsyncCall is null-checked here, but the comparison in the try block above is
-                    // not.
-                    if (this._Options.AsyncCall != null && this._Options.AsyncCall.Equals("true"))
+                    // not. Of parallel requests, the last one to end removes the shared marker.
+                    if (this._Options.AsyncCall != null && this._Options.AsyncCall.Equals("true")
+                        && System.Threading.Interlocked.Decrement(ref this._Options.RunningPdmCalls) == 0)
                     {
                         //delete the AsyncPdmRequestRunning if it exists...
                         string AsyncPdmRequestRunningFileName = "AsyncPdmRequestRunning";
@@ -360,6 +361,7 @@ namespace ValriTor.NordelixArasSoapClient
             {
                 throw new System.Exception("SoapClient.Execute -> NumberOfParallelPdmRequests is " + _NumberOfParallelRequests_ + ", expected > 0 !");
             }
+            this._Options.RunningPdmCalls = _NumberOfParallelRequests_;
 
             PdmCall PdmCallObj = null;
             List<PdmCall> PdmCallList = new List<PdmCall>();
@@ -532,8 +534,8 @@ namespace ValriTor.NordelixArasSoapClient
                     if (!this._ParamsDictCreated)
                     {
                         // The separator is '|' and empty entries are skipped, so "A=1||B=2" and a
-                        // trailing '|' are accepted. A null ParamsStr makes Split throw here.
-                        var Params = this.ParamsStr.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                        // trailing '|' are accepted. A null ParamsStr gives no parameters.
+                        var Params = (this.ParamsStr ?? string.Empty).Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                         foreach (var ParamStr in Params)
                         {
                             // Empty parts are dropped, so "a=" or "=b" gives one element and is
@@ -560,6 +562,10 @@ namespace ValriTor.NordelixArasSoapClient
                 // lock after creation.
                 return this._ParamsDict;
             }
+
+            // The requests of this call that have not ended yet; the last one to end removes the
+            // AsyncPdmRequestRunning marker.
+            internal int RunningPdmCalls;
 
 
             #endregion

@@ -89,7 +89,7 @@ namespace ValriTor.NordelixArasSoapClient
             /// Parses ParamsStr once, under the lock, and caches the result. For example "a=1||b=2"
             /// gives {a:1, b:2}, because empty entries are dropped. "a=" or "a=b=c" throws because
             /// the part count is not 2, so a value cannot contain '='. A repeated name also throws.
-            /// ParamsStr must be set before the first call.
+            /// A null ParamsStr gives no parameters.
             /// </summary>
             public IDictionary<string, string> GetParams()
             {
@@ -97,7 +97,7 @@ namespace ValriTor.NordelixArasSoapClient
                 {
                     if (!_ParamsDictCreated)
                     {
-                        foreach (string s in ParamsStr.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
+                        foreach (string s in (ParamsStr ?? string.Empty).Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
                         {
                             string[] NameValueArray = s.Split("=".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                             if (NameValueArray.Length != 2)
@@ -117,6 +117,12 @@ namespace ValriTor.NordelixArasSoapClient
                 }
                 return _ParamsDict;
             }
+
+            /// <summary>
+            /// The requests of this call that have not ended yet; the last one to end removes the
+            /// AsyncPdmRequestRunning marker.
+            /// </summary>
+            internal int RunningPdmCalls;
         }
 
         /// <summary>
@@ -193,6 +199,7 @@ namespace ValriTor.NordelixArasSoapClient
             {
                 throw new Exception("SoapClient.Execute -> NumberOfParallelPdmRequests is " + NumberOfParallelPdmRequests + ", expected > 0 !");
             }
+            _Options.RunningPdmCalls = NumberOfParallelPdmRequests;
             PdmCall PdmCallObj = null;
             List<PdmCall> PdmCallObjList = new List<PdmCall>();
             // A single request reuses the caller's session with an empty name and index 0, so file
@@ -476,12 +483,11 @@ namespace ValriTor.NordelixArasSoapClient
                     }
                     if (_Options.AsyncCall != null)
                     {
-                        if (_Options.AsyncCall.Equals("true"))
+                        if (_Options.AsyncCall.Equals("true") && Interlocked.Decrement(ref _Options.RunningPdmCalls) == 0)
                         {
                             // The marker name has no thread index. With parallel requests the
-                            // first thread to reach this point deletes it, even while others are
-                            // still running, and it is removed whether the call succeeded or
-                            // failed.
+                            // last thread to reach this point deletes it, once the others have
+                            // ended, and it is removed whether the call succeeded or failed.
                             String AsyncPdmRequestRunningFileName = "AsyncPdmRequestRunning";
                             String AsyncPdmRequestRunningFilePath = System.IO.Path.Combine(_Options.ExMapDir, AsyncPdmRequestRunningFileName);
                             try

@@ -43,10 +43,11 @@ namespace ValriTor.Tests
         // Ids: A vault, B users, C CAD items, D design tables and documents, F files.
         private const string Data = @"<AML>
   <Item type='Vault' id='A0000000000000000000000000000001'><name>Default</name><vault_url>vault</vault_url></Item>
+  <Item type='Vault' id='A0000000000000000000000000000002'><name>Second</name><vault_url>vault</vault_url></Item>
   <Item type='User' id='B0000000000000000000000000000001'><login_name>admin</login_name><password>innovator</password><default_vault>A0000000000000000000000000000001</default_vault></Item>
   <Item type='User' id='B0000000000000000000000000000002'><login_name>$OSUSER</login_name><default_vault>A0000000000000000000000000000001</default_vault></Item>
   <Item type='User' id='B0000000000000000000000000000003'><login_name>novault</login_name><password>pw</password></Item>
-  <Item type='User' id='B0000000000000000000000000000004'><login_name>other</login_name><password>pw2</password><default_vault>A0000000000000000000000000000001</default_vault></Item>
+  <Item type='User' id='B0000000000000000000000000000004'><login_name>other</login_name><password>pw2</password><default_vault>A0000000000000000000000000000002</default_vault></Item>
   <Item type='File' id='F0000000000000000000000000000001'><filename>part.CATPart</filename></Item>
   <Item type='File' id='F0000000000000000000000000000002'><filename>part.pdf</filename></Item>
   <Item type='File' id='F0000000000000000000000000000011'><filename>gen.CATPart</filename></Item>
@@ -55,6 +56,7 @@ namespace ValriTor.Tests
   <Item type='File' id='F0000000000000000000000000000031'><filename>multi.CATPart</filename></Item>
   <Item type='File' id='F0000000000000000000000000000032'><filename>shape_a.CATPart</filename></Item>
   <Item type='File' id='F0000000000000000000000000000033'><filename>shape_b.CATPart</filename></Item>
+  <Item type='File' id='F0000000000000000000000000000034'><filename>shape_a.CATPart</filename></Item>
   <Item type='File' id='F0000000000000000000000000000041'><filename>table.xlsx</filename></Item>
   <Item type='File' id='F0000000000000000000000000000051'><filename>server_name.CATPart</filename></Item>
   <Item type='File' id='F0000000000000000000000000000061'><filename>lock.CATPart</filename></Item>
@@ -66,7 +68,8 @@ namespace ValriTor.Tests
   <Item type='CAD' id='C0000000000000000000000000000003'><item_number>P-3</item_number><native_file>F0000000000000000000000000000021</native_file><viewable_file>F0000000000000000000000000000022</viewable_file></Item>
   <Item type='CAD' id='C0000000000000000000000000000004'><item_number>P-4</item_number><native_file>F0000000000000000000000000000031</native_file>
     <Relationships>
-      <Item type='CADFiles'><attached_file>F0000000000000000000000000000032</attached_file><cad_note>keep me</cad_note></Item>
+      <Item type='CADFiles'><attached_file>F0000000000000000000000000000032</attached_file><cad_note>keep me</cad_note><cad_state>edited</cad_state></Item>
+      <Item type='CADFiles'><attached_file>F0000000000000000000000000000034</attached_file><cad_state>edited</cad_state></Item>
       <Item type='CADFiles'><attached_file>F0000000000000000000000000000033</attached_file><cad_state>localized</cad_state></Item>
     </Relationships></Item>
   <Item type='CAD' id='C0000000000000000000000000000005'><item_number>P-5</item_number><native_file>F0000000000000000000000000000051</native_file></Item>

@@ -64,6 +64,7 @@ namespace ValriTor.Tests
                 "3|C000000000000000000000000000000A|P-10|native_file|F0000000000000000000000000000072|1|0|" + Path.Combine(target, "sub", "renamed.CATPart"));
             state.SoapTargetUrl = _Aras.Url + "/";
             state.User = state.Password = "";
+            state.ParamsStr = null;
 
             Assert.Equal(0, _Aras.Run(state));
             Assert.Equal(new[] { "OK part.CATPart", "OK part.pdf", "OK working.CATPart" }, Rows(xmap, "download"));
@@ -132,6 +133,7 @@ namespace ValriTor.Tests
             Assert.Equal(2, relations.getItemCount());
             Item shapeA = relations.getItemsByXPath("//Item[attached_file/@keyed_name='shape_a.CATPart']");
             Assert.Equal("keep me", shapeA.getProperty("cad_note"));
+            Assert.Equal("edited", shapeA.getProperty("cad_state"));
             Assert.Equal("uploaded shape_a.CATPart", VaultContent(shapeA.getProperty("attached_file")));
             Item shapeB = relations.getItemsByXPath("//Item[attached_file/@keyed_name='shape_b.CATPart']");
             Assert.Equal("F0000000000000000000000000000033", shapeB.getProperty("attached_file"));

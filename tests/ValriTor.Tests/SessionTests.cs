@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Xml;
 using Aras.IOM;
 using NordelixArasCommon;
 using Xunit;
@@ -18,7 +20,11 @@ namespace ValriTor.Tests
         [Fact]
         public void TheDefaultVaultIsTheUsersAndAUserWithoutOneIsRefused()
         {
-            Assert.Equal(ArasFixture.Vault, _Aras.Login().GetDefaultVault());
+            NordelixSession session = _Aras.Login();
+            Assert.Equal(ArasFixture.Vault, session.GetDefaultVault());
+            // The same session, signed in as another user, takes that user's vault.
+            Assert.False(session.Login("other", "pw2", _Aras.LoginXml(), _Aras.Url, null).isError());
+            Assert.Equal("A0000000000000000000000000000002", session.GetDefaultVault());
             NordelixClientSessionException refused = Assert.Throws<NordelixClientSessionException>(() => _Aras.Login("novault", "pw"));
             Assert.StartsWith("No Vault Server configured", refused.Message);
         }
@@ -84,6 +90,19 @@ namespace ValriTor.Tests
             string xmap = Directory.CreateDirectory(Path.Combine(_Aras.Root, "response-files")).FullName;
             session.WriteResponseFile("Save", xmap, "<done/>", "_2");
             Assert.Equal(NordelixSession.XML_HEADER + "<done/>", File.ReadAllText(Path.Combine(xmap, "NORDELIXSaveResponse_2.xml")));
+        }
+
+        [Fact]
+        public void AttributesAddedToXmlKeepTheirText()
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<r/>");
+            XmlElement root = doc.DocumentElement;
+            XmlUtil util = new XmlUtil();
+            util.AddNvSetAttr("set", new Dictionary<string, string> { { "name", "x & <y>" } }, ref root);
+            util.AddStringListAttr("list", new List<string> { "1 < 2" }, ref root);
+            Assert.Equal("x & <y>", root.SelectSingleNode("o/a[@name='name']").InnerText);
+            Assert.Equal("1 < 2", root.SelectSingleNode("a[@name='list']/v").InnerText);
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Aras.IOM;
 using NordelixArasCommon;
@@ -43,6 +45,7 @@ namespace ValriTor.Tests
             string xmap = NewXmapWithRequest("request");
             SoapClient.SoapClientCallState state = _Aras.Soap(xmap, "Query");
             state.AdditionalInfo = "_A";
+            state.ParamsStr = null;
             int mark = _Aras.ServerLogCount;
 
             Assert.Equal(0, _Aras.Run(state));
@@ -69,8 +72,8 @@ namespace ValriTor.Tests
             Assert.Equal((int)CommonClientExitCode.Error, _Aras.Run(missing));
             Assert.Contains("NoSuchRequest.xml", Response(xmap, "Missing").SelectSingleNode("/error/soapFault/soapFaultString").InnerText);
 
-            // Post-processed, a fault gives the text that the server wrapped in its fault string.
-            File.WriteAllText(Path.Combine(xmap, "Wrapped.xml"), "<AML><Item type='CAD' action='&lt;faultstring&gt;&lt;![CDATA[inner text]]&lt;![CDATA[&lt;&lt;/faultstring&gt;'/></AML>");
+            // Post-processed, a fault gives the text that the server wrapped in CDATA markers in its fault string.
+            File.WriteAllText(Path.Combine(xmap, "Wrapped.xml"), "<AML><Item type='CAD' action='&lt;![CDATA[inner text]]&gt;'/></AML>");
             SoapClient.SoapClientCallState wrapped = _Aras.Soap(xmap, "Wrapped");
             wrapped.RequestFileName = "Wrapped.xml";
             wrapped.ParamsStr = "PostProcessClientSoapErrors=true";
@@ -114,6 +117,29 @@ namespace ValriTor.Tests
             Assert.False(File.Exists(Path.Combine(xmap, "NordelixRequest.xml")));
             Assert.False(File.Exists(Path.Combine(xmap, "AsyncPdmRequestRunning")));
             Assert.Equal(3, Response(xmap, "Query").SelectNodes("/Result/Item").Count);
+
+            // Of parallel requests the last to end removes the marker: the second one waits until
+            // its request file, a FIFO, is written.
+            string parallel = NewXmapWithRequest("async-parallel", "NordelixRequest_1.xml");
+            string second = Path.Combine(parallel, "NordelixRequest_2.xml");
+            Process.Start("mkfifo", "\"" + second + "\"").WaitForExit();
+            File.WriteAllText(Path.Combine(parallel, "AsyncPdmRequestRunning"), "");
+            state = _Aras.Soap(parallel, "Query");
+            state.AsyncCall = "true";
+            state.NumberOfParallelRequests = 2;
+            Task<int> run = Task.Run(() => _Aras.Run(state));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(parallel, "NORDELIXQueryResponse_1.xml")), 20000));
+            Thread.Sleep(500);
+            try
+            {
+                Assert.True(File.Exists(Path.Combine(parallel, "AsyncPdmRequestRunning")));
+            }
+            finally
+            {
+                File.WriteAllText(second, Request);
+            }
+            Assert.Equal(0, run.Result);
+            Assert.False(File.Exists(Path.Combine(parallel, "AsyncPdmRequestRunning")));
         }
 
         [Fact]
