@@ -106,7 +106,7 @@ namespace ValriTor.Tests
         }
 
         [Fact]
-        public void AnAsyncCallRemovesItsRequestAndItsMarker()
+        public async Task AnAsyncCallRemovesItsRequestAndItsMarker()
         {
             string xmap = NewXmapWithRequest("async");
             File.WriteAllText(Path.Combine(xmap, "AsyncPdmRequestRunning"), "");
@@ -138,7 +138,7 @@ namespace ValriTor.Tests
             {
                 File.WriteAllText(second, Request);
             }
-            Assert.Equal(0, run.Result);
+            Assert.Equal(0, await run);
             Assert.False(File.Exists(Path.Combine(parallel, "AsyncPdmRequestRunning")));
         }
 
