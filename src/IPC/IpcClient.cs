@@ -32,7 +32,7 @@ namespace ValriTor.IPC
         
         public bool ConnectServer(string pipeName, int timeout)
         {
-            Log("Starting IPC client.",3);
+            Log("Starting IPC client.", DebugLevelInformation);
             _IpcClientStream = GetConnectedClientStream(pipeName, timeout);
 
             return (_IpcClientStream != null);
@@ -47,15 +47,14 @@ namespace ValriTor.IPC
             // Logging is switched per call and only when the request has a log directory. Before
             // the first call this flag is false, so the connect messages are never written.
             _DebugIsOn = ( !string.IsNullOrEmpty(args.LogDirectory) );
-            Log("Sending message to IPC server.",3);
+            Log("Sending message to IPC server.", DebugLevelInformation);
             SendMessage(_IpcClientStream, args);
             NordelixState State = ReceiveMessage(_IpcClientStream);
-            Log("Received message from IPC server.", 3);
+            Log("Received message from IPC server.", DebugLevelInformation);
             // Any other reply gives -10. That covers a ping, a shutdown, the server's plain
             // COM_ERROR state or null.
-            if (State is NordelixMethodCallState)
+            if (State is NordelixMethodCallState CallState)
             {
-                NordelixMethodCallState CallState = (NordelixMethodCallState)State;
                 // The reply is used only if its UID matches the request. Then state, tag and
                 // result are copied into the caller's object. On a mismatch, -5 is returned and
                 // args stays unchanged.
@@ -67,12 +66,12 @@ namespace ValriTor.IPC
                 }
                 else
                 {
-                    Log("Warning : Wrong IPC UID " + args.UID + " " + State.UID,2);
+                    Log("Warning : Wrong IPC UID " + args.UID + " " + State.UID, DebugLevelWarning);
                     return -5;
                 }
                 return CallState.Result;
             }
-            Log("Call state " + State + " returned.",3);
+            Log("Call state " + State + " returned.", DebugLevelInformation);
             return -10;
         }
 
@@ -89,14 +88,14 @@ namespace ValriTor.IPC
                 {
                     IpcClientStream.ReadMode = PipeTransmissionMode.Message;
                 }
-                Log("Connected to IPC server.",3);
+                Log("Connected to IPC server.", DebugLevelInformation);
                 return IpcClientStream;
             }
             catch (Exception e)
             {
                 // Any connect failure, timeout included, is logged and becomes null, so
                 // ConnectServer returns false instead of throwing.
-                Log("StartIPC Error for " + e.ToString() , 1);
+                Log("StartIPC Error for " + e.ToString() , DebugLevelError);
                 return null;
             }
         }
@@ -111,9 +110,8 @@ namespace ValriTor.IPC
             // Any state that is not an Aras method call hashes this fixed text, so all such states
             // share one pipe name.
             string PipeNameHashString = "STATIC VALUE";
-            if (callState is NordelixArasMethodCallState)
+            if (callState is NordelixArasMethodCallState State)
             {
-                NordelixArasMethodCallState State = (NordelixArasMethodCallState)callState;
                 DirectoryInfo XmapDirectory = new DirectoryInfo(State.ExMapDir);
                 if (XmapDirectory.Exists)
                 {
@@ -123,7 +121,7 @@ namespace ValriTor.IPC
                 }
                 else
                 {
-                    Log("XMAP directory " + XmapDirectory.FullName + " is not valid, using soap url instead.", 2);
+                    Log("XMAP directory " + XmapDirectory.FullName + " is not valid, using soap url instead.", DebugLevelWarning);
                     Uri dnsInfo = new Uri(State.SoapTargetUrl);
                     PipeNameHashString = String.Format("{0}://{4}@{1}:{2}{3}",
                         dnsInfo.Scheme,

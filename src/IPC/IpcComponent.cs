@@ -55,7 +55,7 @@ namespace ValriTor.IPC
 
                 // The runtime type is serialized so that subclass members are written.
                 // ReceiveMessage reads the ClassName member to pick the type back.
-                string JsonResult = System.Text.Json.JsonSerializer.Serialize(State, State.GetType(), options);
+                string JsonResult = JsonSerializer.Serialize(State, State.GetType(), options);
 
                 StreamWriter StateJSONstreamWriter = new StreamWriter(StateJSONStream);
                 StateJSONstreamWriter.Write(JsonResult);
@@ -123,32 +123,32 @@ namespace ValriTor.IPC
                 ms.Position = 0; // move pointer to the start of stream
                 StreamReader Reader = new StreamReader(ms);
                 string ActualJSONResult = Reader.ReadToEnd();
-                var jsonNOdeResult = JsonNode.Parse(ActualJSONResult);
-                string ClassName = jsonNOdeResult["ClassName"].ToString();
-                NordelixState RetrunState;
+                var jsonNodeResult = JsonNode.Parse(ActualJSONResult);
+                string ClassName = jsonNodeResult["ClassName"].ToString();
+                NordelixState ReturnState;
                 switch (ClassName)
                 {
                     case "NordelixState":
-                        RetrunState = JsonSerializer.Deserialize<NordelixState>(ActualJSONResult);
+                        ReturnState = JsonSerializer.Deserialize<NordelixState>(ActualJSONResult);
                         break;
                    case "SoapClientCallState":
-                        RetrunState = JsonSerializer.Deserialize<SoapClientCallState>(ActualJSONResult);
+                        ReturnState = JsonSerializer.Deserialize<SoapClientCallState>(ActualJSONResult);
                         break;
                     case "FileClientCallState":
-                        RetrunState = JsonSerializer.Deserialize<FileClientCallState>(ActualJSONResult);
+                        ReturnState = JsonSerializer.Deserialize<FileClientCallState>(ActualJSONResult);
                         break;
                     case "NordelixIpcServerShutdown":
-                        RetrunState = JsonSerializer.Deserialize<NordelixIpcServerShutdown>(ActualJSONResult);
+                        ReturnState = JsonSerializer.Deserialize<NordelixIpcServerShutdown>(ActualJSONResult);
                         break;
                     case "NordelixIpcPing":
-                        RetrunState = JsonSerializer.Deserialize<NordelixIpcPing>(ActualJSONResult);
+                        ReturnState = JsonSerializer.Deserialize<NordelixIpcPing>(ActualJSONResult);
                         break;
                     // An unknown ClassName gives null, and the server answers that with COM_ERROR.
                     default:
-                        RetrunState = null;
+                        ReturnState = null;
                         break;
                 }
-                return RetrunState;
+                return ReturnState;
             }
             else
             {

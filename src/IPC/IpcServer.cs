@@ -63,10 +63,10 @@ namespace ValriTor.IPC
                     }
                 }
                 }
-                IpcServer ipcSocket = new IpcServer(pipeName, logDir);
+                IpcServer ipcServer = new IpcServer(pipeName, logDir);
                 // The messaging thread is a background thread, so Main must Join it or the process
                 // would exit at once.
-                ipcSocket._IpcMessagingThread.Join();
+                ipcServer._IpcMessagingThread.Join();
 
                 System.Environment.ExitCode = 0;
             }
@@ -355,9 +355,8 @@ namespace ValriTor.IPC
                         CallState.State = "EXECUTED";
                         TraceInformation(CallState.ToString());
                     }
-                    else if (CallState is NordelixMethodCallState)
+                    else if (CallState is NordelixMethodCallState MethodCallState)
                     {
-                        NordelixMethodCallState MethodCallState = (NordelixMethodCallState)CallState;
                         MethodCallState.State = "EXECUTING";
 
                         Timer? keepAliveTimer = null;
