@@ -481,27 +481,27 @@ namespace ValriTor
 				string faultstringStart = @"<!\[CDATA\[";
 				string faultstringEnd = @"\]\]>";
 				string regex = faultstringStart + @".*" + faultstringEnd;
-				string url = "";
+				string faultText = "";
 
 				MatchCollection matches = Regex.Matches(faultstring, regex);
 				foreach (Match match in matches)
 				{
 					if (match.Success && match.Groups.Count > 0)
 					{
-						url = match.Value;
+						faultText = match.Value;
 						break;
 					}
 				}
 
-				if (!string.IsNullOrEmpty(url))
+				if (!string.IsNullOrEmpty(faultText))
 				{
-					url = Regex.Replace(url, "^" + faultstringStart, "");
-					url = Regex.Replace(url, faultstringEnd + "$", "");
+					faultText = Regex.Replace(faultText, "^" + faultstringStart, "");
+					faultText = Regex.Replace(faultText, faultstringEnd + "$", "");
 				}
 
-				Log("NordelixSession.CheckItem -> FaultString:'" + url + "'");
+				Log("NordelixSession.CheckItem -> FaultString:'" + faultText + "'");
 
-				throw new NordelixClientSessionException(errorText, null, url);
+				throw new NordelixClientSessionException(errorText, null, faultText);
 			}
 		}
 
@@ -538,8 +538,7 @@ namespace ValriTor
 
 		public void WriteResponseFile(string Action, string ExMapDir, string ResponseString)
 		{
-			string tmpInfoStr = "";
-			this.WriteResponseFile(Action, ExMapDir, ResponseString, tmpInfoStr);
+			this.WriteResponseFile(Action, ExMapDir, ResponseString, "");
 		}
 
 		public void WriteResponseFile(string Action, string ExMapDir, string ResponseString, string InfoStr)

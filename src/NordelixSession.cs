@@ -780,32 +780,32 @@ namespace ValriTor
                 if (PostProcessClientSoapErrors)
                 {
                     // The SOAP faultstring is extracted only on request. When nothing matches,
-                    // soap stays empty and the exception is still thrown.
+                    // faultText stays empty and the exception is still thrown.
                     XmlUtil util = new XmlUtil();
 
-                    string filestring = util.GetFirstXmlNodeValue(Item.dom.DocumentElement, new List<string>() { "SOAP-ENV:Body", "SOAP-ENV:Fault", "faultstring" });
+                    string faultstring = util.GetFirstXmlNodeValue(Item.dom.DocumentElement, new List<string>() { "SOAP-ENV:Body", "SOAP-ENV:Fault", "faultstring" });
 
-                    string BE1 = "<!\\[CDATA\\[";
-                    string BE2 = "\\]\\]>";
+                    string faultstringStart = "<!\\[CDATA\\[";
+                    string faultstringEnd = "\\]\\]>";
 
                     // The faultstring's text holds the server's own fault text wrapped once more
                     // in CDATA markers: the text between them.
-                    string regex = BE1 + "(.*)" + BE2;
+                    string regex = faultstringStart + "(.*)" + faultstringEnd;
 
-                    string soap = "";
+                    string faultText = "";
 
-                    foreach (Match m in Regex.Matches(filestring, regex))
+                    foreach (Match m in Regex.Matches(faultstring, regex))
                     {
                         if (m.Success && m.Groups.Count > 0)
                         {
-                            soap = m.Groups[1].Value;
+                            faultText = m.Groups[1].Value;
                             break;
                         }
                     }
 
-                    Log("NordelixSession.CheckItem -> FaultString:'" + soap + "'");
+                    Log("NordelixSession.CheckItem -> FaultString:'" + faultText + "'");
 
-                    throw new NordelixClientSessionException(Message, null, soap);
+                    throw new NordelixClientSessionException(Message, null, faultText);
                 }
                 throw new NordelixClientSessionException(Message);
             }
@@ -835,11 +835,11 @@ namespace ValriTor
             }
 
             // The OR block matches items that are released or no longer current.
-            var OR6307 = Referer.newOR();
+            var OrItem = Referer.newOR();
             // gegenannahme=kopie
-            OR6307.setProperty("is_released", "1");
+            OrItem.setProperty("is_released", "1");
             // gegenannahme=kopie
-            OR6307.setProperty("is_current", "0");
+            OrItem.setProperty("is_current", "0");
 
             // obige bedingungen und version nicht gleich null
             Referer.setProperty("generation", "0");
@@ -860,8 +860,7 @@ namespace ValriTor
         /// </summary>
         public void WriteResponseFile(string Action, string ExMapDir, string ResponseString)
         {
-            string InfoStr = "";
-            WriteResponseFile(Action, ExMapDir, ResponseString, InfoStr);
+            WriteResponseFile(Action, ExMapDir, ResponseString, "");
         }
 
         /// <summary>
@@ -1005,7 +1004,7 @@ namespace ValriTor
         {
             private string tokenUrl;
 
-            private System.Reflection.Assembly a;
+            private System.Reflection.Assembly jsonAssembly;
             private Type JsonConvertType;
             private System.Reflection.MethodInfo mi;
 
@@ -1015,14 +1014,14 @@ namespace ValriTor
 
                 // Newtonsoft.Json is bound at run time, so a missing assembly, type or overload
                 // surfaces here, while the connection is built.
-                a = System.Reflection.Assembly.Load("Newtonsoft.Json");
+                jsonAssembly = System.Reflection.Assembly.Load("Newtonsoft.Json");
 
-                if (a == null)
+                if (jsonAssembly == null)
                 {
                     throw new Exception("Cannot load Newtonsoft.Json.dll");
                 }
 
-                JsonConvertType = a.GetType("Newtonsoft.Json.JsonConvert");
+                JsonConvertType = jsonAssembly.GetType("Newtonsoft.Json.JsonConvert");
 
                 if (JsonConvertType == null)
                 {
