@@ -32,22 +32,22 @@ namespace ValriTor.NordelixArasSoapClient
             catch (ObjectDisposedException e)
             {
                 MessageBox.Show(e.Message, "Soap Client Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Options.Result = -21;
+                Options.Result = (int)CommonClientExitCode.ObjectDisposedException;
             }
             catch (System.Security.SecurityException e)
             {
                 MessageBox.Show(e.Message, "Soap Client Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Options.Result = -22;
+                Options.Result = (int)CommonClientExitCode.SecurityException;
             }
             catch (IOException e)
             {
                 MessageBox.Show(e.Message, "Soap Client Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Options.Result = -23;
+                Options.Result = (int)CommonClientExitCode.IOException;
             }
             catch (UnauthorizedAccessException e)
             {
                 MessageBox.Show(e.Message, "Soap Client Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Options.Result = -24;
+                Options.Result = (int)CommonClientExitCode.UnauthorizedAccessException;
             }
 
         }
@@ -245,7 +245,7 @@ namespace ValriTor.NordelixArasSoapClient
                         ResponseString = ProcessBaseException(Response, ResponseString, ex);
                     }
                     _NordelixSessionObj.WriteResponseFile(this._Options.Action, _Options.ExMapDir, ResponseString, _Options.AdditionalInfo + this._Name);
-                    this._ReturnValue = 2;
+                    this._ReturnValue = (int)CommonClientExitCode.Error;
                 }
                 catch (Exception ex)
                 {
@@ -317,7 +317,7 @@ namespace ValriTor.NordelixArasSoapClient
                 _NordelixSessionObj.WriteResponseFile(this._Options.Action, _Options.ExMapDir, ResponseString, _Options.AdditionalInfo + this._Name);
                 // 2 marks a failed call, and 0 stays for success because the field is never set
                 // otherwise.
-                this._ReturnValue = 2;
+                this._ReturnValue = (int)CommonClientExitCode.Error;
                 return ResponseString;
             }
             #endregion
@@ -354,19 +354,19 @@ namespace ValriTor.NordelixArasSoapClient
 
             this.Session.Log("SoapClient.Execute -> before -> time:'" + System.DateTime.Now + "'");
 
-            int _NumberOfParallelRequests_ = this._Options.NumberOfParallelRequests;
+            int NumberOfParallelPdmRequests = this._Options.NumberOfParallelRequests;
             // The setter already clamps negative values to 0, so this rejects both an unset and a
             // non-positive count.
-            if (_NumberOfParallelRequests_ <= 0)
+            if (NumberOfParallelPdmRequests <= 0)
             {
-                throw new System.Exception("SoapClient.Execute -> NumberOfParallelPdmRequests is " + _NumberOfParallelRequests_ + ", expected > 0 !");
+                throw new System.Exception("SoapClient.Execute -> NumberOfParallelPdmRequests is " + NumberOfParallelPdmRequests + ", expected > 0 !");
             }
-            this._Options.RunningPdmCalls = _NumberOfParallelRequests_;
+            this._Options.RunningPdmCalls = NumberOfParallelPdmRequests;
 
             PdmCall PdmCallObj = null;
             List<PdmCall> PdmCallList = new List<PdmCall>();
 
-            if (_NumberOfParallelRequests_ == 1)
+            if (NumberOfParallelPdmRequests == 1)
             {
                 this.Session.Log("SoapClient.Execute -> starting single thread");
                 // The single call reuses the caller's session and index 0, so the default request
@@ -385,16 +385,16 @@ namespace ValriTor.NordelixArasSoapClient
                 List<System.Threading.Thread> ThreadList = new List<System.Threading.Thread>();
                 for (var CurrIndex =
                          1;
-                     CurrIndex <= _NumberOfParallelRequests_;
+                     CurrIndex <= NumberOfParallelPdmRequests;
                      CurrIndex++)
                 {
                     this.Session.Log("SoapClient.Execute -> starting thread number " + CurrIndex);
                     // Each parallel call passes a null session, so PdmCall creates its own
                     // NordelixSession with its own debug log name. Index 1..N selects request files
                     // NordelixRequest_1.xml .. NordelixRequest_N.xml when the default request name is used.
-                    PdmCall PdmCallObj_ = new PdmCall(_Options, "_" + CurrIndex, null, CurrIndex);
-                    PdmCallList.Add(PdmCallObj_);
-                    System.Threading.Thread ThreadObj = new System.Threading.Thread(PdmCallObj_.Execute);
+                    PdmCall ThreadPdmCallObj = new PdmCall(_Options, "_" + CurrIndex, null, CurrIndex);
+                    PdmCallList.Add(ThreadPdmCallObj);
+                    System.Threading.Thread ThreadObj = new System.Threading.Thread(ThreadPdmCallObj.Execute);
                     ThreadObj.Start();
                     ThreadList.Add(ThreadObj);
                 }
@@ -411,7 +411,7 @@ namespace ValriTor.NordelixArasSoapClient
 
             // The single-thread path does not fill PdmCallList, so its result must be read from
             // PdmCallObj.
-            if (_NumberOfParallelRequests_ == 1)
+            if (NumberOfParallelPdmRequests == 1)
             {
                 if (PdmCallObj == null)
                 {
@@ -419,18 +419,18 @@ namespace ValriTor.NordelixArasSoapClient
                 }
                 return PdmCallObj.GetResult();
             }
-            int TempResultIfRequired = 0;
+            int Result = 0;
             // The first non-zero result in start order is returned, and the overall result is 0
             // only if every call succeeded.
             foreach (PdmCall PdmCall in PdmCallList)
             {
-                TempResultIfRequired = PdmCall.GetResult();
-                if (TempResultIfRequired != 0)
+                Result = PdmCall.GetResult();
+                if (Result != (int)CommonClientExitCode.Success)
                 {
-                    return TempResultIfRequired;
+                    return Result;
                 }
             }
-            return TempResultIfRequired;
+            return Result;
         }
 
         #region nested classes

@@ -133,8 +133,8 @@ namespace ValriTor.NordelixArasSoapClient
         {
             try
             {
-                SoapClient NordelixCommonClient = new SoapClient(Session, (SoapClientCallState)Options);
-                Options.Result = NordelixCommonClient.Execute();
+                SoapClient SoapClientObj = new SoapClient(Session, (SoapClientCallState)Options);
+                Options.Result = SoapClientObj.Execute();
             }
             catch (ObjectDisposedException ode)
             {
