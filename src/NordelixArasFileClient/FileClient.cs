@@ -144,8 +144,7 @@ namespace ValriTor.NordelixArasFileClient
 
             public override string ToString()
             {
-                string tmpStr = string.Format(" {0} {1} {2} {3}", base.ToString(), Action, FileListFile, ParamsStr);
-                return tmpStr;
+                return string.Format(" {0} {1} {2} {3}", base.ToString(), Action, FileListFile, ParamsStr);
             }
         }
 
@@ -711,14 +710,14 @@ namespace ValriTor.NordelixArasFileClient
         {
             try
             {
-                ThumbTool ttt = new ThumbTool();
+                ThumbTool thumbTool = new ThumbTool();
                 // Thumbnails are requested at 150x150 and saved as JPEG.
-                ttt.DesiredSize = new Size(150, 150);
+                thumbTool.DesiredSize = new Size(150, 150);
                 // Create truncates, so an older, longer file keeps no trailing bytes.
-                using (Bitmap styleBuilderPreview = ttt.GetThumbNail(ThumbnailSourceFilePath))
+                using (Bitmap thumbnail = thumbTool.GetThumbNail(ThumbnailSourceFilePath))
                 using (FileStream fs = ThumbFileInfo.Create())
                 {
-                    styleBuilderPreview.Save(fs, ImageFormat.Jpeg);
+                    thumbnail.Save(fs, ImageFormat.Jpeg);
                 }
             }
             catch (Exception ex)
@@ -770,10 +769,10 @@ namespace ValriTor.NordelixArasFileClient
             Session.Log("FileClient.CheckoutManagerDownload -> Starting download to " + DownloadDir + " using [" + DOWNLOAD_THREADS_NO + "] threads.");
             // Results are keyed by file id. Ids missing from the table are looked up in the first
             // Result node found below.
-            Hashtable checkoutResulltHt = checkoutMgr.DownloadFiles(DownloadDir, DOWNLOAD_THREADS_NO);
+            Hashtable checkoutResultHt = checkoutMgr.DownloadFiles(DownloadDir, DOWNLOAD_THREADS_NO);
 
             XmlNode checkoutResultXmlNode = null;
-            foreach (DictionaryEntry kvp in checkoutResulltHt)
+            foreach (DictionaryEntry kvp in checkoutResultHt)
             {
                 DownloadResult dr = (DownloadResult)kvp.Value;
                 if (dr != null && dr.Result != null && !dr.Result.isError())
@@ -801,7 +800,7 @@ namespace ValriTor.NordelixArasFileClient
                 string currentErrorString = null;
 
 
-                DownloadResult currentDownloadResult = (DownloadResult)checkoutResulltHt[fileId];
+                DownloadResult currentDownloadResult = (DownloadResult)checkoutResultHt[fileId];
                 if (currentDownloadResult == null)
                 {
                     Session.Log("FileClient.CheckoutManagerDownload -> Download result not found in CheckoutResult hash table, key = " + fileId);
@@ -1506,11 +1505,6 @@ namespace ValriTor.NordelixArasFileClient
             CreatesNewCadDocGen = false;
 
 
-            if (FileUploadInfoObj.NativeFileInfo != null)
-            {
-                FileUploadInfoObj.NativeFileInfo.ToString();
-            }
-
             Item cadWithNewVersion = null;
             Item thumbnailFileItem = null;
 
@@ -1674,11 +1668,10 @@ namespace ValriTor.NordelixArasFileClient
                 //This will attach the file as preparation to upload
                 file.attachPhysicalFile(fileInfoObj.FullName);
 
-                var dictParams1 = _Options.GetParams();
                 string nordelixContextProductIdAttr = "NordelixContextProductId";
-                if (dictParams1.ContainsKey(nordelixContextProductIdAttr))
+                if (dictParams.ContainsKey(nordelixContextProductIdAttr))
                 {
-                    file.setAttribute(nordelixContextProductIdAttr, dictParams1[nordelixContextProductIdAttr]);
+                    file.setAttribute(nordelixContextProductIdAttr, dictParams[nordelixContextProductIdAttr]);
                 }
 
                 currentCadItem.setPropertyItem(tmpInputFileInfo.FileItemProperty, file);
