@@ -34,7 +34,7 @@ namespace ValriTor
       return string.Format("{0} {1}{2}"
                             , UID
                             , State
-                            , Tag != null ? " " + Tag?.ToString() : "");
+                            , Tag != null ? " " + Tag.ToString() : "");
     }
   }
 

@@ -81,7 +81,7 @@ namespace ValriTor
                     // Both arguments are quoted so paths with spaces pass as single arguments; an
                     // empty LogDirectory passes "".
                     string args = string.Format(@"""{0}"" ""{1}""", pipeName, CallState.LogDirectory);
-                    Process p = Process.Start(new ProcessStartInfo(Path.Combine(ExecutingDir, "ValriTor.exe"), args));
+                    Process.Start(new ProcessStartInfo(Path.Combine(ExecutingDir, "ValriTor.exe"), args));
                   }
                   catch (Win32Exception) { Log("ERROR no ValriTor!", IpcClient.DebugLevelError); throw; }
 
@@ -102,11 +102,11 @@ namespace ValriTor
                     else
                     {
                       Log("WARN no server after " + iDone.ToString() + " ms!", IpcClient.DebugLevelWarning);
-                      int t2 = (i * 25);
-                      Thread.Sleep(t2);
+                      int sleepTime = (i * 25);
+                      Thread.Sleep(sleepTime);
                       // iDone counts only sleep time, not connect timeouts, so logged times run
                       // low.
-                      iDone += t2;
+                      iDone += sleepTime;
                     }
                   }
 
@@ -150,7 +150,7 @@ namespace ValriTor
                 {
                   string ExecutingDir = Path.GetDirectoryName(GetType().Assembly.Location);
                   string args = string.Format(@"""{0}"" ""{1}""", pipeName, CallState.LogDirectory);
-                  Process p = Process.Start(new ProcessStartInfo(Path.Combine(ExecutingDir, "ValriTor.exe"), args));
+                  Process.Start(new ProcessStartInfo(Path.Combine(ExecutingDir, "ValriTor.exe"), args));
                 }
                 catch (Win32Exception) { Log("ERROR no ValriTor!", IpcClient.DebugLevelError); throw; }
 
@@ -169,9 +169,9 @@ namespace ValriTor
                   else
                   {
                     Log("WARN no server after " + iDone.ToString() + " ms!", IpcClient.DebugLevelWarning);
-                    int t2 = (i*25);
-                    Thread.Sleep(t2);
-                    iDone += t2;
+                    int sleepTime = (i*25);
+                    Thread.Sleep(sleepTime);
+                    iDone += sleepTime;
                   }
                 }
 

@@ -128,8 +128,7 @@ namespace ValriTor
         XmlElement foundNode = xmlUtil.GetFirstChildXmlElementRecursive(Response.dom.DocumentElement, new System.Collections.Generic.List<string>() { "SOAP-ENV:Body", "detail", "af:exception", "af:innerException" }, "", "");
         if (foundNode != null)
         {
-          XmlElement xmlElement = foundNode;
-          nodeSoapFaultResponse.InnerText = xmlElement.GetAttribute("message");
+          nodeSoapFaultResponse.InnerText = foundNode.GetAttribute("message");
         }
         // responseFromServer is a sibling of soapFault under error, and is added even when left
         // empty.

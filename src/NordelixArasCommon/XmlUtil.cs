@@ -313,8 +313,7 @@ namespace NordelixArasCommon
 			{         
 			         // Value of an element is the concatenated text of all its descendants, not
 			         // only direct text.
-			         XPathNavigator nav2 = iterator.Current.Clone();          
-			         returnList.Add(nav2.Value);   
+			         returnList.Add(iterator.Current.Value);
 			}
 			
 			return returnList;
@@ -374,7 +373,7 @@ namespace NordelixArasCommon
 			string Start_a = "<a name=\"";
 			string After_aName = "\" ";
 			string Datatype_StringList = "type=\"GenericSimpleList\" ";
-			string Afer_Start_a = " >";
+			string After_Start_a = " >";
 			string End_a = "</a>";
 			
 			string Start_v = "<v>";
@@ -395,7 +394,7 @@ namespace NordelixArasCommon
 					// an XML writer.
 					AttrXmlString.Append(attributePair.Key);
 					AttrXmlString.Append(After_aName);
-					AttrXmlString.Append(Afer_Start_a);
+					AttrXmlString.Append(After_Start_a);
 					AttrXmlString.Append(System.Security.SecurityElement.Escape(attributePair.Value));
 					AttrXmlString.Append(End_a);
 				}
@@ -408,7 +407,7 @@ namespace NordelixArasCommon
 					AttrXmlString.Append(attributePair.Key);
 					AttrXmlString.Append(After_aName);
 					AttrXmlString.Append(Datatype_StringList);
-					AttrXmlString.Append(Afer_Start_a);
+					AttrXmlString.Append(After_Start_a);
 					// A null list value throws here; an empty list writes an a element with no v
 					// children.
 					foreach (var childValue in attributePair.Value) {
