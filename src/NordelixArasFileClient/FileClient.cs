@@ -1526,10 +1526,10 @@ namespace ValriTor.NordelixArasFileClient
                 // the first pass.
                 if (FileUploadInfoObj.CadFilesInfos.Count > 0)
                 {
-                    foreach (var kvp2 in FileUploadInfoObj.CadFilesInfos)
+                    foreach (var kvp in FileUploadInfoObj.CadFilesInfos)
                     {
-                        Session.Log("FileClient.AddCadDocAndFileItemsToAml -> '" + kvp2.Key + "' -> '" + kvp2.Value + "'");
-                        if (kvp2.Value.IsCreateNewVersion)
+                        Session.Log("FileClient.AddCadDocAndFileItemsToAml -> '" + kvp.Key + "' -> '" + kvp.Value + "'");
+                        if (kvp.Value.IsCreateNewVersion)
                         {
                             CreatesNewCadDocGen = true;
                         }
